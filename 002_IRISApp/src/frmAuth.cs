@@ -47,6 +47,7 @@ namespace IRIS_App
 
 		private bool Closing;
 		private bool Reported;
+		private bool Exiting;
 
 		private E_Info_Type Info_Type;
 		private int Option;
@@ -77,6 +78,32 @@ namespace IRIS_App
 			}
 		}
 
+		// args : <SYS|WIN|IRIS|REG> [port] [option]
+		private void Initialize(string[] args)
+		{
+			S_Interface_Info mInf = new S_Interface_Info();
+			string mErr = "";
+
+			if (args.Length > 0) Info_Type = (E_Info_Type)Enum.Parse(typeof(E_Info_Type), args[0], true);
+			if (args.Length > 2) Option = int.Parse(args[2]);
+
+			if (args.Length > 1)
+			{
+				Dest_Port = int.Parse(args[1]);
+
+				mInf.Socket_Type = E_Socket_Type.SOCK_UDP;
+				mInf.Socket_TR   = E_Socket_TR.SOCK_TX;
+				mInf.Target_IP   = Dest_IP;
+				mInf.Port        = Dest_Port;
+				NET = new Network_IO3(ref mInf, ref mErr);
+			}
+
+			CB_Cert = new CB_Certif_Proc(Certif_Proc);
+			CB_Regi = new CB_Regist_Proc(Regist_Proc);
+
+			INF = new IRIS_CAM(CB_Certif, CB_Regist);
+		}
+
 		// override
 		protected override void WndProc(ref Message wMessage)
 		{
@@ -84,7 +111,7 @@ namespace IRIS_App
 			{
 				case WM_CLOSE:
 					if (Option == 255) break;
-					else               Application.Exit();
+					else if (!Exiting) { Exiting = true; Application.Exit(); } // Mono's Exit sends WM_CLOSE again: exit once
 					break;
 			}
 			base.WndProc(ref wMessage);

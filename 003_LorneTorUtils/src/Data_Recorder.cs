@@ -8,7 +8,7 @@ namespace LorneTor.Utils
     internal struct S_Record_Header
     {
         public int          ID;
-        public DateTime     Time;
+        public double       Time; // OLE date (DateTime.ToOADate)
     }
     internal struct S_Record_Data
     {
@@ -26,7 +26,7 @@ namespace LorneTor.Utils
             if (!data.GetType().IsValueType&& !data.GetType().Equals(typeof(byte[])))
                 return 0;
             RecData.HDR.ID      = id;
-            RecData.HDR.Time    = time;
+            RecData.HDR.Time    = time.ToOADate();
             if (data.GetType().Equals(typeof(byte[])))
                 RecData.Data = (byte[])data;
             else
@@ -43,7 +43,7 @@ namespace LorneTor.Utils
                 if(RecData.Data!=null)
                 {
                     id = RecData.HDR.ID;
-                    time = RecData.HDR.Time;
+                    time = DateTime.FromOADate(RecData.HDR.Time);
                     data = RecData.Data;
                 }
                 else
@@ -69,7 +69,7 @@ namespace LorneTor.Utils
                 if (RecData.Data != null)
                 {
                     id = RecData.HDR.ID;
-                    time = RecData.HDR.Time;
+                    time = DateTime.FromOADate(RecData.HDR.Time);
                     data = RecData.Data;
                 }
                 else

@@ -330,7 +330,7 @@ namespace LorneTor.Utils
          uint IOC_IN = 0x80000000;
          uint IOC_VENDOR = 0x18000000;
          uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
-         IOControl(unchecked((int)SIO_UDP_CONNRESET), new byte[] { Convert.ToByte(false) }, null);
+         if (Environment.OSVersion.Platform == PlatformID.Win32NT) IOControl(unchecked((int)SIO_UDP_CONNRESET), new byte[] { Convert.ToByte(false) }, null);
          //
 
          if (s_inf.Buf_Size > rx_Buf.Length) rx_Buf = new byte[s_inf.Buf_Size];
