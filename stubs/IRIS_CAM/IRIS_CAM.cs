@@ -9,7 +9,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
-using LorneTor.CAM.SEC;
+using LorneTor.Hardware;
 
 namespace LorneTor.Hardware
 {
@@ -29,8 +29,6 @@ namespace LorneTor.Hardware
 
 namespace LorneTor.CAM.SEC
 {
-	using LorneTor.Hardware;
-
 	[Serializable]
 	public class S_IRIS_Info : ICloneable
 	{

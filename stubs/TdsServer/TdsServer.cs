@@ -133,9 +133,10 @@ namespace LorneTor.Stubs
                 using (MySqlCommand comm = new MySqlCommand(sql, conn))
                 using (MySqlDataReader rdr = comm.ExecuteReader())
                 {
-                    long rows = 0;
+                    long rows = -1;
                     if (rdr.FieldCount > 0)
                     {
+                        rows = 0;
                         Write_ColMetaData(w, rdr);
                         while (rdr.Read())
                         {
@@ -146,7 +147,7 @@ namespace LorneTor.Stubs
                         }
                     }
                     rdr.Close();
-                    Write_Done(w, 0x10, rdr.FieldCount > 0 ? rows : rdr.RecordsAffected);
+                    Write_Done(w, 0x10, rows >= 0 ? rows : rdr.RecordsAffected);
                 }
             }
             catch (MySqlException ex)
