@@ -34,6 +34,7 @@ public class DBConnTests
         ArrayList rows = DBConn.MySql_Command(MySql, "SELECT id, name FROM users ORDER BY id");
         Assert.Equal(2, rows.Count);
         Assert.Equal(new object[] { 2, "lee" }, (object[])rows[1]);
+        Assert.Equal(1, DBConn.MySql_Command(MySql, "UPDATE users SET name = 'park' WHERE id = 1")[0]);
         DBConn.MySql_Close(MySql);
     }
 

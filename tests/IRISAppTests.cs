@@ -34,9 +34,9 @@ public class IRISAppTests
     }
 
     [Fact]
-    public void SYS_Reports_Windows_Credentials_On_Stdout()
+    public void SYS_Reports_System_Credentials_On_Stdout()
     {
-        Assert.Contains("@*i69d64?{<(win-id)>}?i69d64*@@*p70w77?{<(win-pw)>}?p70w77*@", Run("SYS"));
+        Assert.Contains("@*i69d64?{<(sys-id)>}?i69d64*@@*p70w77?{<(sys-pw)>}?p70w77*@", Run("SYS"));
     }
 
     [Fact]
@@ -64,7 +64,7 @@ public class IRISAppTests
         {
             listener.Client.ReceiveTimeout = 30000;
             int port = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
-            Assert.Equal("", Run("SYS " + port));
+            Assert.Equal("", Run("WIN " + port));
 
             IPEndPoint from = null;
             string[] real = Encoding.UTF8.GetString(listener.Receive(ref from)).Split('\t');

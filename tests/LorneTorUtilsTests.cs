@@ -96,19 +96,22 @@ public class LorneTorUtilsTests
 
 public class NetworkTests
 {
-    static Network_IO3 Open(E_Socket_Type type, E_Socket_TR tr, int port, CB_Socket_Rx rx, CB_Socket_Rx2 rx2)
+    static Network_IO3 Open(E_Socket_Type type, E_Socket_TR tr, int port, CB_Socket_Rx rx, CB_Socket_Rx2 rx2,
+        int buf_size = 0, string own_ip = "127.0.0.1", string target_ip = "127.0.0.1", int options = 0, bool opened = true)
     {
         S_Interface_Info inf = new S_Interface_Info();
         string err = "";
         inf.Socket_Type = type;
         inf.Socket_TR   = tr;
-        inf.Own_IP      = "127.0.0.1";
-        inf.Target_IP   = "127.0.0.1";
+        inf.Own_IP      = own_ip;
+        inf.Target_IP   = target_ip;
         inf.Port        = port;
+        inf.Buf_Size    = buf_size;
+        inf.Options     = options;
         inf.CB_Rx_Func  = rx;
         inf.CB_Rx_Func2 = rx2;
         Network_IO3 net = new Network_IO3(ref inf, ref err);
-        Assert.Equal("", err);
+        Assert.Equal(opened, err == "");
         return net;
     }
 
@@ -122,11 +125,15 @@ public class NetworkTests
     public void UDP_Sends_A_Datagram_To_A_Receiver()
     {
         string received = null;
+        Open(E_Socket_Type.SOCK_UDP, E_Socket_TR.SOCK_TxRx, 47301, (buf, size, id) => { }, null).Dispose();
         Network_IO3 rx = Open(E_Socket_Type.SOCK_UDP, E_Socket_TR.SOCK_TxRx, 47301, (buf, size, id) => received = Encoding.ASCII.GetString(buf, 0, size), null);
         Network_IO3 tx = Open(E_Socket_Type.SOCK_UDP, E_Socket_TR.SOCK_TX, 47301, null, null);
 
         Assert.Equal(5, tx.Send_Data(Encoding.ASCII.GetBytes("hello"), 5));
         Assert.Equal("hello", Wait(ref received));
+
+        // multicast sender (nothing is sent): no own IP means any, and the TTL option is applied
+        Assert.Equal(5, Open(E_Socket_Type.SOCK_UDP, E_Socket_TR.SOCK_TX, 47301, null, null, own_ip: "", target_ip: "239.1.2.3", options: 5).Multicast_TTL);
     }
 
     [Fact]
@@ -134,14 +141,31 @@ public class NetworkTests
     {
         string reply = null;
         Network_IO3 server = null;
+        Open(E_Socket_Type.SOCK_TCP, E_Socket_TR.SOCK_Server, 47302, null, null).Dispose();
         server = Open(E_Socket_Type.SOCK_TCP, E_Socket_TR.SOCK_Server, 47302, null,
             (socket, buf, size, id) => server.Send_Data(socket, Encoding.ASCII.GetBytes("re:" + Encoding.ASCII.GetString(buf, 0, size)), 7));
-        Network_IO3 client = Open(E_Socket_Type.SOCK_TCP, E_Socket_TR.SOCK_Client, 47302, (buf, size, id) => reply = Encoding.ASCII.GetString(buf, 0, size), null);
+        Open(E_Socket_Type.SOCK_TCP, E_Socket_TR.SOCK_Server, 47302, null, null, opened: false);
+        Network_IO3 client = Open(E_Socket_Type.SOCK_TCP, E_Socket_TR.SOCK_Client, 47302, (buf, size, id) => reply = Encoding.ASCII.GetString(buf, 0, size), null, buf_size: 8192);
 
         for (int i = 0; i < 100 && !client.TCP_Server_Connected; i++) Thread.Sleep(50);
         Assert.Equal(4, client.Send_Data(Encoding.ASCII.GetBytes("ping"), 4));
         Assert.Equal("re:ping", Wait(ref reply));
         Assert.Equal(1, server.TCP_Client_Count);
+
+        client.Dispose();
+        for (int i = 0; i < 100 && server.TCP_Client_Count > 0; i++) Thread.Sleep(50);
+        Assert.Equal(0, server.TCP_Client_Count);
+        server.Dispose();
+    }
+
+    [Fact]
+    public void Program_With_A_TCP_Server_Exits()
+    {
+        int exit_code;
+        Mono_Process.Run("/usr/lib/mono/4.5/csharp.exe -r:LorneTorUtils.dll -e \"var inf = new LorneTor.Utils.S_Interface_Info(); string err = \\\"\\\"; " +
+            "inf.Socket_Type = LorneTor.Utils.E_Socket_Type.SOCK_TCP; inf.Socket_TR = LorneTor.Utils.E_Socket_TR.SOCK_Server; inf.Own_IP = \\\"127.0.0.1\\\"; inf.Port = 47303; " +
+            "new LorneTor.Utils.Network_IO3(ref inf, ref err);\"", out exit_code);
+        Assert.Equal(0, exit_code);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using System.Threading.Tasks;
 
 // runs a program under Mono as its caller does, from the tests' folder; returns its standard output
 static class Mono_Process
@@ -16,10 +17,10 @@ static class Mono_Process
 
         using (Process p = Process.Start(psi))
         {
-            string output = p.StandardOutput.ReadToEnd();
+            Task<string> output = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(60000)) p.Kill();
             exit_code = p.HasExited ? p.ExitCode : -1;
-            return output;
+            return output.Result;
         }
     }
 }

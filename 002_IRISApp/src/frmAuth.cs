@@ -297,7 +297,7 @@ namespace IRIS_App
 
 			if (Info_Type == E_Info_Type.SYS || Info_Type == E_Info_Type.WIN)
 			{
-				E_Info_Type mInfo_Type = E_Info_Type.WIN;
+				E_Info_Type mInfo_Type = Info_Type;
 
 				Usr_Info.Type = mInfo_Type;
 

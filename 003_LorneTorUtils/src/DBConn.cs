@@ -282,7 +282,7 @@ namespace LorneTor.Utils
             try
             {
                 MySqlCommand comm = new MySqlCommand(sql, conn);
-                if (sql.ToLower().Contains("select"))
+                if (sql.TrimStart().ToLower().StartsWith("select"))
                 {
                     MySqlDataReader rdr = comm.ExecuteReader();
                     if (rdr.HasRows)
@@ -294,6 +294,7 @@ namespace LorneTor.Utils
                             list.Add(row);
                         }//end of while
                     }
+                    rdr.Close();
                 }//end of if
                 else list.Add(comm.ExecuteNonQuery());
             }

@@ -352,8 +352,9 @@ namespace LorneTor.Utils
          {
             Multicast = true;
             if (s_inf.Options > 0) Multi_TTL = (byte)s_inf.Options;
-            multiOption = new MulticastOption(IPAddress.Parse(s_inf.Target_IP), IPAddress.Parse(s_inf.Own_IP));
+            multiOption = new MulticastOption(IPAddress.Parse(s_inf.Target_IP), Network_IO3.IsValidIP(s_inf.Own_IP) ? IPAddress.Parse(s_inf.Own_IP) : IPAddress.Any);
             MulticastLoopback = s_inf.MultiLoop;
+            SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, Multi_TTL);
          }
 
          if (s_inf.Socket_TR == E_Socket_TR.SOCK_TxRx)
@@ -369,7 +370,6 @@ namespace LorneTor.Utils
             if (Multicast)
             {
                SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, multiOption);
-               SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, Multi_TTL);
             }
 
             epRemote = new IPEndPoint(IPAddress.Any, 0);
@@ -390,11 +390,11 @@ namespace LorneTor.Utils
 
       public void Dispose()
       {
+         this.disposed = true;
          if (Multicast) SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, multiOption);
-         Shutdown(SocketShutdown.Both);
+         if (Connected) Shutdown(SocketShutdown.Both);
          Close();
          GC.SuppressFinalize(this);
-         this.disposed = true;
       }
 
       /// <summary>
@@ -427,6 +427,7 @@ namespace LorneTor.Utils
       public void Set_Target(string ip, int port)
       {
          if (Network_IO3.IsValidIP(ip)) iepTarget = new IPEndPoint(IPAddress.Parse(ip), port);
+         if (Connected) Connect(iepTarget);//Tx Only는 연결된 대상으로만 송신되므로 다시 연결
       }
 
       public int Send_Data(byte[] buf, int offset, int size)
@@ -485,7 +486,7 @@ namespace LorneTor.Utils
          public byte[] buffer = new byte[BufferSize];//protocol message buffer
          public StateObject(int buf_size)
          {
-            if (buf_size > BufferSize) BufferSize = buf_size;
+            if (buf_size > BufferSize) { BufferSize = buf_size; buffer = new byte[BufferSize]; }
          }
          // Size of receive buffer.
          public static int BufferSize = 1024;
@@ -519,10 +520,13 @@ namespace LorneTor.Utils
 
                ThreadStart task_ThreadStart = new ThreadStart(threadAccept);
                taskAccept = new System.Threading.Thread(task_ThreadStart);
+               taskAccept.IsBackground = true;
                taskAccept.Start();
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+               err_report = "TCP Server Failed : " + ex.Message + " => Stopped Server\r\n";
+            }
          }
          else
          {
@@ -541,14 +545,15 @@ namespace LorneTor.Utils
 
       public void Dispose()
       {
+         disposed = true;
          if (taskAccept != null) taskAccept.Abort();
          if (Connected)
          {
             Shutdown(SocketShutdown.Both);
             Close();
          }
+         else Close();//Server(listener)는 연결 상태가 아님
          GC.SuppressFinalize(this);
-         disposed = true;
       }
 
       private void threadAccept()
@@ -564,6 +569,7 @@ namespace LorneTor.Utils
       void asyncAccepter(IAsyncResult ar)
       {
          allDone.Set();
+         if (disposed) return;//Dispose로 listener가 닫힘
          Socket listener = (Socket)ar.AsyncState;
          Socket Accept_Skt = listener.EndAccept(ar);
          if (CB_Remote != null) CB_Remote(Accept_Skt, true);
@@ -571,7 +577,7 @@ namespace LorneTor.Utils
 
          state.workSocket = Accept_Skt;
          Accept_Skt.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
-         Accept_Count++;
+         Interlocked.Increment(ref Accept_Count);
       }
 
       void asyncConnecter(IAsyncResult ar)
@@ -602,6 +608,7 @@ namespace LorneTor.Utils
          try
          {
             read = sock.EndReceive(ar);
+            if (read == 0) throw new SocketException((int)SocketError.Disconnecting);//상대방이 연결을 끊음
 
             if (read > 0)
             {
@@ -616,7 +623,7 @@ namespace LorneTor.Utils
          {//rx error
             if (!disposed)
             {
-               if (sock.Connected)
+               if (sock.Connected && read > 0)
                {
                   try
                   {
@@ -629,7 +636,7 @@ namespace LorneTor.Utils
                   if (Sock_Info.Socket_TR == E_Socket_TR.SOCK_Server)
                   {
                      if (CB_Remote != null) CB_Remote(sock, false);//remoter disconnect action
-                     Accept_Count--;
+                     Interlocked.Decrement(ref Accept_Count);
                   }
                   else Svr_Connected = false;
                }//end of else
