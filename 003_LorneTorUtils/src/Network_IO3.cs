@@ -547,12 +547,8 @@ namespace LorneTor.Utils
       {
          disposed = true;
          if (taskAccept != null) taskAccept.Abort();
-         if (Connected)
-         {
-            Shutdown(SocketShutdown.Both);
-            Close();
-         }
-         else Close();//Server(listener)는 연결 상태가 아님
+         if (Connected) Shutdown(SocketShutdown.Both);
+         Close();//Server(listener)는 연결 상태가 아니어도 닫음
          GC.SuppressFinalize(this);
       }
 
@@ -608,7 +604,6 @@ namespace LorneTor.Utils
          try
          {
             read = sock.EndReceive(ar);
-            if (read == 0) throw new SocketException((int)SocketError.Disconnecting);//상대방이 연결을 끊음
 
             if (read > 0)
             {
@@ -616,6 +611,7 @@ namespace LorneTor.Utils
                else if (CB_Receive1 != null) CB_Receive1(state.buffer, read, Sock_Info.Socket_ID);//Upward Compatibility를 위함
 
             }
+            else throw new SocketException((int)SocketError.Disconnecting);//상대방이 연결을 끊음
 
             sock.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
          }
