@@ -12,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
-using LorneTor.Utils;
 using System.Data.SqlClient;
 
 using LorneTor.CAM.SEC;
@@ -297,14 +296,12 @@ namespace IRIS_App
 
 			if (Info_Type == E_Info_Type.SYS || Info_Type == E_Info_Type.WIN)
 			{
-				E_Info_Type mInfo_Type = Info_Type;
-
-				Usr_Info.Type = mInfo_Type;
+				Usr_Info.Type = Info_Type;
 
 				Usr_Info.Usr_Name = mInfo.Usr_Name;
 
-				Usr_Info.Usr_ID = (mInfo_Type == E_Info_Type.SYS ? mInfo.Sys_UID : mInfo.Win_UID);
-				Usr_Info.Usr_PW = (mInfo_Type == E_Info_Type.SYS ? mInfo.Sys_UPW : mInfo.Win_UPW);
+				Usr_Info.Usr_ID = (Info_Type == E_Info_Type.SYS ? mInfo.Sys_UID : mInfo.Win_UID);
+				Usr_Info.Usr_PW = (Info_Type == E_Info_Type.SYS ? mInfo.Sys_UPW : mInfo.Win_UPW);
 
 				if (NET != null)
 				{
