@@ -43,7 +43,7 @@ namespace LorneTor.Utils
         public static string IniReadValue(string path, string Section, string Key)
         {
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(Section, Key, "", temp, 255, path);
+            GetPrivateProfileString(Section, Key, "", temp, 255, path);
             return temp.ToString();
         }
     }//end of class
