@@ -67,8 +67,8 @@ namespace LorneTor.Utils
             {
                 using (var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
                 {
-                    byte[] xXml = Encoding.UTF8.GetBytes(Input);
-                    cs.Write(xXml, 0, xXml.Length);
+                    byte[] xInput = Encoding.UTF8.GetBytes(Input);
+                    cs.Write(xInput, 0, xInput.Length);
                 }
 
                 xBuff = ms.ToArray();
@@ -103,8 +103,8 @@ namespace LorneTor.Utils
             {
                 using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Write))
                 {
-                    byte[] xXml = Convert.FromBase64String(Input);
-                    cs.Write(xXml, 0, xXml.Length);
+                    byte[] xInput = Convert.FromBase64String(Input);
+                    cs.Write(xInput, 0, xInput.Length);
                 }
 
                 xBuff = ms.ToArray();
