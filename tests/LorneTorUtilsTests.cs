@@ -152,9 +152,15 @@ public class NetworkTests
         Assert.Equal("re:ping", Wait(ref reply));
         Assert.Equal(1, server.TCP_Client_Count);
 
+        Network_IO3 larger = Open(E_Socket_Type.SOCK_TCP, E_Socket_TR.SOCK_Client, 47302, null, null, buf_size: 16384);
+        for (int i = 0; i < 100 && !larger.TCP_Server_Connected; i++) Thread.Sleep(50);
+        reply = null;
+        client.Send_Data(Encoding.ASCII.GetBytes("ping"), 4);
+        Assert.Equal("re:ping", Wait(ref reply));
         client.Dispose();
-        for (int i = 0; i < 100 && server.TCP_Client_Count > 0; i++) Thread.Sleep(50);
-        Assert.Equal(0, server.TCP_Client_Count);
+        for (int i = 0; i < 100 && server.TCP_Client_Count > 1; i++) Thread.Sleep(50);
+        Assert.Equal(1, server.TCP_Client_Count);
+        larger.Dispose();
         server.Dispose();
     }
 

@@ -572,7 +572,7 @@ namespace LorneTor.Utils
          StateObject state = new StateObject(Buffer_Size);
 
          state.workSocket = Accept_Skt;
-         Accept_Skt.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
+         Accept_Skt.BeginReceive(state.buffer, 0, state.buffer.Length, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
          Interlocked.Increment(ref Accept_Count);
       }
 
@@ -585,7 +585,7 @@ namespace LorneTor.Utils
             StateObject state = new StateObject(Buffer_Size);
 
             state.workSocket = client;
-            client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
+            client.BeginReceive(state.buffer, 0, state.buffer.Length, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
 
             Svr_Connected = true;
          }
@@ -613,7 +613,7 @@ namespace LorneTor.Utils
             }
             else throw new SocketException((int)SocketError.Disconnecting);//상대방이 연결을 끊음
 
-            sock.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
+            sock.BeginReceive(state.buffer, 0, state.buffer.Length, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
          }
          catch (Exception)
          {//rx error
@@ -623,7 +623,7 @@ namespace LorneTor.Utils
                {
                   try
                   {
-                     sock.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
+                     sock.BeginReceive(state.buffer, 0, state.buffer.Length, SocketFlags.None, new AsyncCallback(asyncReceiver), state);
                   }
                   catch { }
                }
